@@ -70,19 +70,19 @@ namespace ChronoTriggerCZ
         /// <summary>Parses the ARC1 directory and returns the list of entries.</summary>
         private static ArcEntry[] ParseDirectory(string resourcesPath, out uint dirOffset, out uint dirLength)
         {
-            byte[] dirBlock, compDir;
+            byte[] encHeader, compDir;
             using (var fs = new FileStream(resourcesPath, FileMode.Open, FileAccess.Read))
             {
                 // The header is always 16 bytes at offset 0, keyed with offset 0. Bytes 0-3 hold
                 // the magic "ARC1", 8-11 the directory offset and 12-15 the directory's stored
                 // length.
-                dirBlock = new byte[16];
-                fs.Read(dirBlock, 0, 16);
-                byte[] dec = XorCodec(dirBlock, 0);
-                if (dec[0] != 0x41 || dec[1] != 0x52 || dec[2] != 0x43 || dec[3] != 0x31)
+                encHeader = new byte[16];
+                fs.Read(encHeader, 0, 16);
+                byte[] header = XorCodec(encHeader, 0);
+                if (header[0] != 0x41 || header[1] != 0x52 || header[2] != 0x43 || header[3] != 0x31)
                     throw new Exception("Neplatny resources.bin (spatny ARC1 magic)");
-                dirOffset = BitConverter.ToUInt32(dec, 8);
-                dirLength = BitConverter.ToUInt32(dec, 12);
+                dirOffset = BitConverter.ToUInt32(header, 8);
+                dirLength = BitConverter.ToUInt32(header, 12);
                 fs.Seek(dirOffset, SeekOrigin.Begin);
                 compDir = new byte[dirLength];
                 fs.Read(compDir, 0, (int)dirLength);
