@@ -18,7 +18,7 @@ namespace ChronoTriggerCZ
             var output = new byte[data.Length];
             // Every block is keyed by its own file offset, so a block only decodes when read back
             // from the position it was encoded for. The uint arithmetic wraps modulo 2^32.
-            uint seed = (BASE_SEED + blockOffset) & 0xFFFFFFFF;
+            uint seed = BASE_SEED + blockOffset;
             for (int i = 0; i < data.Length; i++)
             {
                 // The seed advances before the first byte is used, so byte 0 already uses the
